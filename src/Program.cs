@@ -26,30 +26,32 @@ static class Program
         }
     }
 
-    // Pobiera pakiet do pliku i sprawdza jego dlugosc oraz sume SHA-256.
+    // Pobiera pakiet do pliku, liczac po drodze sume SHA-256, i sprawdza dlugosc oraz sume.
     public static void Pobierz(string adres, string plik, long rozmiar, string sha256)
     {
+        long dlugosc;
+        string suma;
         using (HttpClient klient = new HttpClient())
         using (HttpResponseMessage odpowiedz = klient.Send(new HttpRequestMessage(HttpMethod.Get, adres), HttpCompletionOption.ResponseHeadersRead))
         {
             odpowiedz.EnsureSuccessStatusCode();
             using (Stream zrodlo = odpowiedz.Content.ReadAsStream())
             using (FileStream cel = File.Create(plik))
+            using (SHA256 skrot = SHA256.Create())
             {
-                zrodlo.CopyTo(cel);
+                using (CryptoStream zapis = new CryptoStream(cel, skrot, CryptoStreamMode.Write, true))
+                {
+                    zrodlo.CopyTo(zapis);
+                }
+                dlugosc = cel.Length;
+                suma = Convert.ToHexStringLower(skrot.Hash);
             }
         }
         Console.WriteLine("Pobrano: " + plik);
 
-        long dlugosc = new FileInfo(plik).Length;
         if (dlugosc != rozmiar)
         {
             throw new InvalidDataException("Pobrany pakiet ma " + dlugosc + " bajtów zamiast " + rozmiar);
-        }
-        string suma;
-        using (FileStream wej = File.OpenRead(plik))
-        {
-            suma = Convert.ToHexStringLower(SHA256.HashData(wej));
         }
         if (!string.Equals(suma, sha256, StringComparison.OrdinalIgnoreCase))
         {
