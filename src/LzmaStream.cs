@@ -416,7 +416,7 @@ internal sealed class LzmaStream : Stream
         {
             return 0;
         }
-        int porcja = (int)Math.Min((long)ile, (long)(rozmiarOkna / 2u));
+        int porcja = (int)Math.Min(ile, rozmiarOkna / 2u);
         long limit = oddanych + porcja;
         while (!koniec && wszystkich < limit)
         {
@@ -427,12 +427,12 @@ internal sealed class LzmaStream : Stream
         {
             return 0;
         }
-        long start = ((long)pozOkna - gotowe) % rozmiarOkna;
+        long start = (pozOkna - gotowe) % rozmiarOkna;
         if (start < 0L)
         {
             start += rozmiarOkna;
         }
-        int pierwsza = (int)Math.Min((long)gotowe, rozmiarOkna - start);
+        int pierwsza = (int)Math.Min(gotowe, rozmiarOkna - start);
         Buffer.BlockCopy(okno, (int)start, bufor, przes, pierwsza);
         if (gotowe > pierwsza)
         {
