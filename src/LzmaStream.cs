@@ -53,7 +53,7 @@ internal sealed class LzmaStream : Stream
     {
         wej = wejscie;
         byte[] naglowek = new byte[13];
-        for (int i = 0; i < 13; i++)
+        for (int i = 0; i < naglowek.Length; i++)
         {
             int bajt = wej.ReadByte();
             if (bajt < 0)
