@@ -96,7 +96,7 @@ internal sealed class LzmaStream : Stream
         };
         foreach (ushort[] tablica in tablice)
         {
-            Zeruj(tablica);
+            Inicjuj(tablica);
         }
 
         range = uint.MaxValue;
@@ -236,7 +236,7 @@ internal sealed class LzmaStream : Stream
         return okno[odl <= pozOkna ? pozOkna - odl : rozmiarOkna - odl + pozOkna];
     }
 
-    private static void Zeruj(ushort[] p)
+    private static void Inicjuj(ushort[] p)
     {
         for (int i = 0; i < p.Length; i++)
         {
@@ -496,10 +496,10 @@ internal sealed class LzmaStream : Stream
 
         public Dlugosci()
         {
-            Zeruj(wybor);
-            Zeruj(niskie);
-            Zeruj(srednie);
-            Zeruj(wysokie);
+            Inicjuj(wybor);
+            Inicjuj(niskie);
+            Inicjuj(srednie);
+            Inicjuj(wysokie);
         }
     }
 }
